@@ -74,7 +74,7 @@ namespace obroza.Classes
                 await this.CheckToken();
                 using (var content = new StringContent(data, System.Text.Encoding.UTF8, "application/json"))
                 {
-                    var result = await this.httpClient.PostAsync("https://workactive-api.example/api/" + url, content);
+                    var result = await this.httpClient.PostAsync(Config.BACKEND_API_URL + url, content);
                     if(result.IsSuccessStatusCode)
                     {
                         response = await result.Content.ReadAsStringAsync();
@@ -110,7 +110,7 @@ namespace obroza.Classes
                 await this.CheckToken();
                 using (var content = new StringContent(data, System.Text.Encoding.UTF8, "application/json"))
                 {
-                    var result = await this.httpClient.PutAsync("https://workactive-api.example/api/" + url, content);
+                    var result = await this.httpClient.PutAsync(Config.BACKEND_API_URL + url, content);
                     if (result.IsSuccessStatusCode)
                     {
                         return true;
@@ -130,7 +130,7 @@ namespace obroza.Classes
             try
             {
                 await this.CheckToken();
-                var result = await this.httpClient.DeleteAsync("https://workactive-api.example/api/" + url);
+                var result = await this.httpClient.DeleteAsync(Config.BACKEND_API_URL + url);
                 if (result.IsSuccessStatusCode)
                 {
                     return true;
@@ -153,7 +153,7 @@ namespace obroza.Classes
             try
             {
                 await this.CheckToken();
-                var result = await this.httpClient.GetAsync("https://workactive-api.example/api/" + url);
+                var result = await this.httpClient.GetAsync(Config.BACKEND_API_URL + url);
                 if (result.IsSuccessStatusCode)
                 {
                     string response = await result.Content.ReadAsStringAsync();
@@ -185,7 +185,7 @@ namespace obroza.Classes
                     // profile picture uploads as written.
                     content.Add(new StreamContent(fileData), "profile-picture", "upload.jpg");
 
-                    using (var result = await this.httpClient.PutAsync("https://workactive-api.example/api/" + url, content))
+                    using (var result = await this.httpClient.PutAsync(Config.BACKEND_API_URL + url, content))
                     {
                         if (result.IsSuccessStatusCode)
                         {
@@ -215,7 +215,7 @@ namespace obroza.Classes
             try
             {
                 await this.CheckToken();
-                var result = await this.httpClient.GetAsync("https://workactive-api.example/api/" + url);
+                var result = await this.httpClient.GetAsync(Config.BACKEND_API_URL + url);
                 if (result.IsSuccessStatusCode)
                 {
                     using (FileStream fs = new FileStream(filename, FileMode.Create))

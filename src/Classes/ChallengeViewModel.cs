@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static obroza.Views.SwitchProfilePopUp;
 using Rg.Plugins.Popup.Services;
 using obroza.Resources.Localization;
 using obroza.Interfaces;
@@ -220,7 +219,7 @@ namespace obroza.Classes
             {
                 foreach(ChallengeParticipantViewModel i in UserParticipants)
                 {
-                    i.PictureUrl = String.Format("{0}users/profile-picture?userId={1}", App.APIEndPoint, i.UserId);
+                    i.PictureUrl = String.Format("{0}users/profile-picture?userId={1}", Config.BACKEND_API_URL, i.UserId);
                 }
             }
         }

@@ -21,7 +21,7 @@ namespace obroza.Classes
         /// <summary>
         /// Backend API URL
         /// </summary>
-        public const string BACKEND_API_URL = "https://workactive-api.example/api/";
+        public static string BACKEND_API_URL = "https://workactive-api.example/api/";
 
         /// <summary>
         /// Hex color for goal lines in the app

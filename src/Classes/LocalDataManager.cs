@@ -177,7 +177,7 @@ namespace obroza.Classes
 
         private async Task ClearProfilePictureCache()
         {
-            await CachedImage.InvalidateCache($"{JalvaLinRequestHandler.apiURI}users/profile-picture?userId={user.UserId}", FFImageLoading.Cache.CacheType.All, true);
+            await CachedImage.InvalidateCache($"{Config.BACKEND_API_URL}users/profile-picture?userId={user.UserId}", FFImageLoading.Cache.CacheType.All, true);
         }
 
         public async Task<bool> DeleteUserProfilePicture()

@@ -55,7 +55,7 @@ namespace obroza.Views
     protected override void OnDisappearing()
     {
       base.OnDisappearing();
-      OnClose?.BeginInvoke(this, EventArgs.Empty, null, null);
+      Task.Run(() => OnClose?.Invoke(this, EventArgs.Empty));
       taskCompletionSource.SetResult(true);
     }
   }

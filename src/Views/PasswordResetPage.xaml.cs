@@ -1,6 +1,8 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
+using obroza.Resources.Localization;
+
 namespace obroza.Views
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
@@ -27,9 +29,9 @@ namespace obroza.Views
                     await App.backendManager.ResetPasswordAsync(emailEntry.Text);
 
                     Classes.Utils.DisplayAlert(
-                        Resources.Localization.AppResources.PasswordResetAlertSent,
-                        Resources.Localization.AppResources.PasswordResetAlertSentToEmail,
-                        Resources.Localization.AppResources.PasswordResetAlertOK
+                        AppResources.PasswordResetAlertSent,
+                        AppResources.PasswordResetAlertSentToEmail,
+                        AppResources.PasswordResetAlertOK
                         );
 
                     await Navigation.PopAsync();
@@ -39,17 +41,17 @@ namespace obroza.Views
                 }
 
                 Classes.Utils.DisplayAlert(
-                    Resources.Localization.AppResources.PasswordResetAlertInvalidEmail,
-                    Resources.Localization.AppResources.PasswordResetAlertEntrerValidEmail,
-                    Resources.Localization.AppResources.PasswordResetAlertOK
+                    AppResources.PasswordResetAlertInvalidEmail,
+                    AppResources.PasswordResetAlertEntrerValidEmail,
+                    AppResources.PasswordResetAlertOK
                     );
             }
             catch (System.Exception)
             {
                 Classes.Utils.DisplayAlert(
-                    Resources.Localization.AppResources.LogInAlertSomethingWentWrong,
-                    Resources.Localization.AppResources.PasswordResetAlertInvalidEmail,
-                    Resources.Localization.AppResources.PasswordResetAlertOK);
+                    AppResources.LogInAlertSomethingWentWrong,
+                    AppResources.PasswordResetAlertInvalidEmail,
+                    AppResources.PasswordResetAlertOK);
             }
             finally
             {

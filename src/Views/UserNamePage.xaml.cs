@@ -2,6 +2,8 @@ using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
+using obroza.Resources.Localization;
+
 namespace obroza.Views
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
@@ -34,9 +36,9 @@ namespace obroza.Views
                 if (!(await App.localDataManager.SaveUserChanges())) 
                 {
                     Classes.Utils.DisplayAlert(
-                        Resources.Localization.AppResources.SettingsUserAlertError,
-                        Resources.Localization.AppResources.SettingsUserAlertUnable2Save,
-                        Resources.Localization.AppResources.SettingsUserAlertOk
+                        AppResources.SettingsUserAlertError,
+                        AppResources.SettingsUserAlertUnable2Save,
+                        AppResources.SettingsUserAlertOk
                     );
                     return;
                 }
@@ -60,9 +62,9 @@ namespace obroza.Views
             if (string.IsNullOrEmpty(userNameEntry.Text))
             {
                 Classes.Utils.DisplayAlert(
-                    Resources.Localization.AppResources.SettingsUserAlertInvalidUsername,
-                    Resources.Localization.AppResources.SettingsUserAlertEnterValidUsername,
-                    Resources.Localization.AppResources.SettingsUserAlertOk
+                    AppResources.SettingsUserAlertInvalidUsername,
+                    AppResources.SettingsUserAlertEnterValidUsername,
+                    AppResources.SettingsUserAlertOk
                 );
                 return false;
             }
