@@ -132,19 +132,16 @@ namespace PhoneHost
 
         /// <summary>
         /// Waits until the phone is idle: nothing queued, no HTTP request open, and for quietMs
-        /// nothing posted and no thread-pool work done (a running animation is waited for up to
-        /// 3 s more). False after capMs.
+        /// nothing posted, no thread-pool work waiting and no request ended (a running animation
+        /// is waited for up to 3 s more). False after capMs.
         /// </summary>
         public bool WaitIdle(int quietMs = 250, int capMs = 10000)
         {
             long start = clock.ElapsedMilliseconds;
-            long poolWork = ThreadPool.CompletedWorkItemCount;
             while (true)
             {
-                long done = ThreadPool.CompletedWorkItemCount;
-                if ((done != poolWork || ThreadPool.PendingWorkItemCount > 0) && !PhoneTicker.Running)
+                if (ThreadPool.PendingWorkItemCount > 0 && !PhoneTicker.Running)
                     Touch();
-                poolWork = done;
                 long now = clock.ElapsedMilliseconds;
                 long quiet = now - Interlocked.Read(ref lastActivity);
                 if (Volatile.Read(ref pending) == 0 && HttpWatch.InFlight <= 0 && quiet >= quietMs
@@ -173,7 +170,7 @@ namespace PhoneHost
                 Active = null;
         }
 
-        void Touch() => Interlocked.Exchange(ref lastActivity, clock.ElapsedMilliseconds);
+        internal void Touch() => Interlocked.Exchange(ref lastActivity, clock.ElapsedMilliseconds);
 
         void Run()
         {
@@ -375,7 +372,10 @@ namespace PhoneHost
             if (e.EventName == "RequestStart")
                 Interlocked.Increment(ref inFlight);
             else if (e.EventName == "RequestStop")
+            {
                 Interlocked.Decrement(ref inFlight);
+                MainLoop.Active?.Touch();
+            }
         }
     }
 }
