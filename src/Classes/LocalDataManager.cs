@@ -171,6 +171,11 @@ namespace obroza.Classes
         public async Task<bool> UpdateUserProfilePicture(Stream profileImage)
         {
             bool result = await App.backendManager.UpdateUserProfilePicture(profileImage, user.UserId);
+            if (result)
+            {
+                // The server names the uploaded picture, and the next download reads it there.
+                user.PictureUrl = (await App.backendManager.GetUser(user.FirebaseUid))?.PictureUrl;
+            }
             await ClearProfilePictureCache();
             return result;
         }

@@ -267,7 +267,9 @@ namespace Backend
             var companyId = d.Divisions.Find(v => v.DivisionId == user.DivisionId)?.CompanyId;
             var countryId = d.Companies.Find(c => c.CompanyId == companyId)?.CountryId;
             var views = new List<ChallengeView>();
-            foreach (var offer in d.Offers.Where(o => o.DivisionId != null ? o.DivisionId == user.DivisionId : o.CountryId != null && o.CountryId == countryId))
+            // Country offers come first: the app's country list keeps the last view of a challenge
+            // offered twice, and so leaves out one its division is offered too.
+            foreach (var offer in d.Offers.Where(o => o.DivisionId != null ? o.DivisionId == user.DivisionId : o.CountryId != null && o.CountryId == countryId).OrderBy(o => o.DivisionId != null))
             {
                 var challenge = d.Challenges.Find(c => c.ChallengeId == offer.ChallengeId);
                 if (challenge == null)

@@ -58,10 +58,12 @@ namespace obroza.Tests
 
         protected string Type(string name, string text) => Phone.Type(Find<Element>(name), text);
 
-        /// <summary>Runs a host command on the numbered target whose line holds text.</summary>
-        protected string On(string command, string text, string argument = null)
+        /// <summary>Runs a host command on the first (or last) numbered target, list items and
+        /// nested cells included, whose line holds text.</summary>
+        protected string On(string command, string text, string argument = null, bool last = false)
         {
-            var line = Phone.Screen.Split('\n').FirstOrDefault(l => l.StartsWith("[") && l.Contains(text))
+            var lines = Phone.Screen.Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("[") && l.Contains(text));
+            var line = (last ? lines.LastOrDefault() : lines.FirstOrDefault())
                 ?? throw new Xunit.Sdk.XunitException($"no target \"{text}\" on\n{Phone.Screen}");
             return Phone.Run($"{command} {line.Substring(1, line.IndexOf(']') - 1)} {argument}");
         }
