@@ -30,8 +30,7 @@ namespace obroza.Tests
         {
             Launch();
             var user = NewUser(Guid.NewGuid().ToString("N") + "@fail.example");
-            Tap("nextButton");
-            On("tap", "Already have an account");
+            ToLogInPage();
             var cases = new[]
             {
                 (user.EmailAddress, "wrong11", "Please make sure your password is correct."),
@@ -55,8 +54,7 @@ namespace obroza.Tests
         {
             Launch();
             var user = NewUser(Guid.NewGuid().ToString("N") + "@reset.example");
-            Tap("nextButton");
-            On("tap", "Already have an account");
+            ToLogInPage();
             Tap("forgotPasswordButton");
 
             Type("emailEntry", $" {user.EmailAddress} ");
@@ -69,8 +67,7 @@ namespace obroza.Tests
         public void ABadlyFormedOrUnknownAddressGetsItsAlert()
         {
             Launch();
-            Tap("nextButton");
-            On("tap", "Already have an account");
+            ToLogInPage();
             Tap("forgotPasswordButton");
 
             foreach (var (email, alert) in new[] { ("amy@reset", "Please enter a valid email address."), ("nobody@reset.example", "Invalid email address") })

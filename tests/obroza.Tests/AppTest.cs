@@ -89,11 +89,17 @@ namespace obroza.Tests
             }
         }
 
+        /// <summary>From the language page through the division code page to the login page.</summary>
+        protected string ToLogInPage()
+        {
+            Tap("nextButton");
+            return On("tap", "Already have an account");
+        }
+
         /// <summary>Logs in through the language, division code and login pages.</summary>
         protected string LogIn(string email, string password = "secret1")
         {
-            Tap("nextButton");
-            On("tap", "Already have an account");
+            ToLogInPage();
             Type("emailEntry", email);
             Type("passwordEntry", password);
             return Tap("loginButton");

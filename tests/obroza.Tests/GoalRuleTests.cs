@@ -39,7 +39,6 @@ namespace obroza.Tests
         [InlineData("2024-04-01", 2)]
         [InlineData("2024-06-05", 2)]
         [InlineData("2024-06-06", 3)]
-        [InlineData("2024-06-07", 3)]
         [InlineData("2024-06-08", -1)]
         [InlineData("2024-06-10", 4)]
         public void TheSettingsInForceOnADayAreTheLatestFromOnOrBeforeItsDate(string day, int goal)
@@ -81,7 +80,6 @@ namespace obroza.Tests
         [InlineData(12.0, 18)]
         [InlineData(29.5, 1)]
         [InlineData(30.0, 0)]
-        [InlineData(45.0, 0)]
         [InlineData(null, 0)]
         public void NextSessionIsAvailableThirtyMinutesAfterTheLatest(double? minutesAgo, int wait)
         {

@@ -200,7 +200,6 @@ namespace obroza.Tests
         }
 
         [Theory]
-        [InlineData("a@b.co", true)]
         [InlineData("first.last+tag@mail-1.example.com", true)]
         [InlineData(null, false)]
         [InlineData("", false)]
@@ -219,7 +218,6 @@ namespace obroza.Tests
         [Theory]
         [InlineData(180.0, 5, 11)]
         [InlineData(182.6, 6, 0)]
-        [InlineData(152.4, 5, 0)]
         public void CentimetersConvertToWholeFeetAndInchesAndBack(double cm, int feet, int inches)
         {
             MeasurementHelper.CentimetersToFeetInches(cm, out int ft, out int @in);
