@@ -281,10 +281,11 @@ namespace Backend
                 var users = d.Participants.Where(p => p.ChallengeId == challenge.ChallengeId).OrderBy(p => p.DateJoined).Select(p =>
                 {
                     var days = ChallengeDays(d, challenge, p.UserId);
+                    var participant = d.Users.Find(u => u.UserId == p.UserId);
                     return new ParticipantView
                     {
-                        ParticipantName = d.Users.Find(u => u.UserId == p.UserId)?.UserName ?? "",
-                        PictureUrl = d.Users.Find(u => u.UserId == p.UserId)?.PictureUrl ?? "",
+                        ParticipantName = participant?.UserName ?? "",
+                        PictureUrl = participant?.PictureUrl ?? "",
                         Points = days.Values.Sum() * (type?.PointsPerObjective ?? 1),
                         UserId = p.UserId,
                         TeamId = p.TeamId,
