@@ -54,6 +54,7 @@ namespace obroza.Views
             MainThread.BeginInvokeOnMainThread(() =>
             {
                 RefreshListView();
+                RefreshPlaceholderText();
             });
         }
 

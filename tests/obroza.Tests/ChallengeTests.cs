@@ -203,23 +203,26 @@ namespace obroza.Tests
         public void ServerChangesReachTheCardsByPullToRefreshAndByTheTwoMinuteTimer()
         {
             Start(new[] { C(1, "Walk Week"), C(2, "Late Join") }, new[] { Offer(1), Offer(2) });
+            Assert.Contains("You haven't joined", Phone.Screen);
             lock (Server.Data)
             {
                 Server.Data.Participants.Add(new Backend.Model.ChallengeParticipant { ChallengeId = 1, UserId = Me, DateJoined = DateTime.Today });
-            }
-            Assert.Contains("Walk Week", On("refresh", "acceptedListView"));
-            Assert.False(Find<ListView>("acceptedListView").IsRefreshing);
-
-            lock (Server.Data)
-            {
-                Server.Data.Participants.Add(new Backend.Model.ChallengeParticipant { ChallengeId = 2, UserId = Me, DateJoined = DateTime.Today });
             }
             var timer = (System.Timers.Timer)typeof(LocalDataManager).GetField("timerChallengeDataRefresh", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(App.localDataManager);
             Assert.True(timer.Enabled);
             Assert.Equal(120000, timer.Interval);
             timer.AutoReset = false;
             timer.Interval = 50;
-            Assert.Contains("Late Join", Phone.Run("wait 0.5"));
+            var screen = Phone.Run("wait 0.5");
+            Assert.Contains("Walk Week", screen);
+            Assert.DoesNotContain("You haven't joined", screen);
+
+            lock (Server.Data)
+            {
+                Server.Data.Participants.Add(new Backend.Model.ChallengeParticipant { ChallengeId = 2, UserId = Me, DateJoined = DateTime.Today });
+            }
+            Assert.Contains("Late Join", On("refresh", "acceptedListView"));
+            Assert.False(Find<ListView>("acceptedListView").IsRefreshing);
         }
 
         [Fact]
