@@ -215,9 +215,10 @@ namespace obroza.Views
                     case 5:
                         goalPicker.SelectedIndex = 2;
                         break;
-                    // When all days share another value, such as "0000000" or "2222222", the
-                    // picker keeps its current selection.
+                    // Any other shared value, such as "0000000" or "2222222", is no preset, so
+                    // it is the Custom option.
                     default:
+                        goalPicker.SelectedIndex = 3;
                         break;
                 }   
             }

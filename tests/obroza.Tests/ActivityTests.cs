@@ -177,6 +177,22 @@ namespace obroza.Tests
             AssertInOrder(Phone.Run("tab 1"), "1 of 4 sessions done", "1 of 3 sessions done");
             Phone.Run("tab 4");
             Assert.Equal("1/4", Find<Label>("sessionCounterText").Text);
+
+            // A goal that is the same every day but no preset reopens as Custom with its rows.
+            Phone.Run("tab 5");
+            Tap("goalsButton");
+            Phone.Tap(Find<StackLayout>("weekdayButtonStack").Children[tomorrow]);
+            On("pick", "goalPicker", "3");
+            foreach (var minus in Phone.Screen.Split('\n').Where(l => l.Contains("button \"-\"")).Select(l => l.Substring(1, l.IndexOf(']') - 1)).ToList())
+            {
+                Phone.Run("tap " + minus);
+                Phone.Run("tap " + minus);
+            }
+            Tap("saveButton");
+            var reopened = Tap("goalsButton");
+            Assert.Equal("2222222", App.localDataManager.user.DailyGoals);
+            Assert.Equal(3, Find<Picker>("goalPicker").SelectedIndex);
+            Assert.Equal(7, reopened.Split('\n').Count(l => l == "2"));
         }
 
         [Fact] // Job 23: sleep and resume; back on a tab
