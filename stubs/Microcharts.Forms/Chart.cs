@@ -36,8 +36,8 @@ namespace Microcharts
     }
 
     /// <summary>
-    /// The entries and the look of a chart. MinValue and MaxValue come from the entries unless
-    /// set.
+    /// The entries and the look of a chart. MinValue and MaxValue come from the entries and zero
+    /// unless set.
     /// </summary>
     public abstract class Chart
     {
@@ -52,15 +52,17 @@ namespace Microcharts
 
         public float LabelTextSize { get; set; }
 
+        // An unset bound takes in the chart's zero line as well as the entries: StatisticsPage
+        // labels its axis with these bounds and plots zero session counts on the same axis.
         public float MinValue
         {
-            get => minValue ?? (Entries.Any() ? Entries.Min(e => e.Value) : 0);
+            get => minValue ?? System.Math.Min(0, Entries.Any() ? Entries.Min(e => e.Value) : 0);
             set => minValue = value;
         }
 
         public float MaxValue
         {
-            get => maxValue ?? (Entries.Any() ? Entries.Max(e => e.Value) : 0);
+            get => maxValue ?? System.Math.Max(0, Entries.Any() ? Entries.Max(e => e.Value) : 0);
             set => maxValue = value;
         }
     }

@@ -73,6 +73,7 @@ namespace PhoneHost
                 MessagingCenter.Subscribe<Page, AlertArguments>(phone, Page.AlertSignalName, (_, args) => phone.dialogs.Push(args));
             });
             phone.Launch();
+            phone.Settle();
             return phone;
         }
 
@@ -292,6 +293,7 @@ namespace PhoneHost
         }
 
         // Launches a new App as the phone's launcher does: create it, send Start, show MainPage.
+        // The caller settles, so that the printed screen carries the launch's notes.
         void Launch()
         {
             Background = false;
@@ -301,15 +303,14 @@ namespace PhoneHost
                 App = new obroza.App();
                 App.SendStart();
             });
-            Settle();
         }
 
-        // The app goes away (process end): its dialogs, popups and pages with it.
+        // The app goes away (process end): its dialogs, popups and pages with it, and no page or
+        // popup gets Disappearing.
         void Close()
         {
             dialogs.Clear();
-            if (PopupNavigation.Instance.PopupStack.Count > 0)
-                PopupNavigation.Instance.PopAllAsync(false);
+            PopupNavigation.Instance.Clear();
             shown.Clear();
             App = null;
             Application.ClearCurrent();

@@ -55,6 +55,15 @@ namespace Rg.Plugins.Popup.Services
             });
         }
 
+        /// <summary>
+        /// Not in the package: the phone host's process end, which drops the popups without
+        /// sending them Disappearing.
+        /// </summary>
+        public void Clear()
+        {
+            popupStack.Clear();
+        }
+
         private void PopTop()
         {
             PopupPage page = popupStack[popupStack.Count - 1];
