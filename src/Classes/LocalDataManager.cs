@@ -218,11 +218,11 @@ namespace obroza.Classes
             }
 
             // Compares only the newest local session, so at most one session is replaced or
-            // inserted per call.
-            if (sessions[0].SessionId != lastSession.SessionId)
+            // inserted per call; an empty local list takes the server's last session.
+            if (sessions.Count == 0 || sessions[0].SessionId != lastSession.SessionId)
             {
                 //one of the common ids doesn't match
-                if (lastSession.DateAndTime <= sessions[0].DateAndTime)
+                if (sessions.Count > 0 && lastSession.DateAndTime <= sessions[0].DateAndTime)
                 {
                     //database and app have different ids
                     //happens when database has been resetted and a new session is submited

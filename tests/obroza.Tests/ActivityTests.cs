@@ -116,6 +116,11 @@ namespace obroza.Tests
 
             Tap("okButton");
             AddSessions(user.UserId, DateTime.Now.AddMinutes(-12));
+            // A session from another device, not yet in the local list, is the one shown.
+            Phone.Run("tab 3");
+            Assert.Contains("Energize - 3 min", Phone.Run("scan Bogus"));
+            Assert.IsType<ResultsPage>(Top);
+            Tap("doneButton");
             On("refresh", "list listView");
             Assert.Contains("Sessions can be logged 30 minutes apart.", Phone.Run("tab 3"));
             Tap("okButton");
