@@ -73,10 +73,11 @@ namespace obroza.Controls
                 {
                     // File.Create overwrites any existing photo at this path.
                     using (var fileStream = File.Create(App.localDataManager.ProfilePhotoFilename))
+                    using (var photoStream = file.GetStreamWithImageRotatedForExternalStorage())
                     {
                         // The rotated stream bakes in the orientation, so the saved file displays
                         // upright.
-                        file.GetStreamWithImageRotatedForExternalStorage().CopyTo(fileStream);
+                        photoStream.CopyTo(fileStream);
                     }
 
                     await RefreshProfileImage(false);

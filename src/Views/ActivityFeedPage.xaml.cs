@@ -19,6 +19,7 @@ namespace obroza.Views
         public ICommand RefreshCommand { get; }
         private List<ActivityFeedDay> activityDayList = null;
         private bool keepUpdatingSessionTimer = false;
+        private int sessionTimerLoop = 0;
 
         //CONSTRUCT
         public ActivityFeedPage()
@@ -158,10 +159,11 @@ namespace obroza.Views
         void MaintainSessionTimerUpdates()
         {
             keepUpdatingSessionTimer = true;
+            int loop = ++sessionTimerLoop;
 
             // The loop posts one timer update to the main thread every ten seconds. It checks the
             // flag only after sleeping, so it can stop up to ten seconds after the flag is
-            // cleared, and one more update may still run.
+            // cleared, and one more update may still run. A newer loop also ends it.
             Task.Run(() =>
             {
                 do
@@ -171,7 +173,7 @@ namespace obroza.Views
                         UpdateSessionTimer();
                     }));
                     System.Threading.Thread.Sleep(10000);
-                } while (keepUpdatingSessionTimer == true);
+                } while (keepUpdatingSessionTimer == true && loop == sessionTimerLoop);
             });
         }
 

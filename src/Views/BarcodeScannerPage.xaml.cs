@@ -114,8 +114,13 @@ namespace obroza.Views
         void scannerView_OnScanResult(ZXing.Result result)
         {    
             // Stops further results while the session is recorded, since ZXing keeps raising this
-            // event as long as scanning is on.
-            _scannerView.IsScanning = false;
+            // event as long as scanning is on. StopScan may clear the field on the UI thread
+            // meanwhile.
+            ZXingScannerView scannerView = _scannerView;
+            if (scannerView != null)
+            {
+                scannerView.IsScanning = false;
+            }
             // The scan result can arrive off the UI thread, and TextScanned touches controls and
             // navigation.
             Device.BeginInvokeOnMainThread(async () =>

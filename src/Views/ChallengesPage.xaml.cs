@@ -162,10 +162,10 @@ namespace obroza.Views
             else
             {
                 // List.Reverse works in place on the shared list that other readers also see, so
-                // the second Reverse below restores its original order once the country query has
-                // been built.
+                // the reversed copy is taken before the second Reverse below restores its original
+                // order.
                 App.localDataManager.availableChallengeViews.Reverse();
-                var c = App.localDataManager.availableChallengeViews.Distinct();
+                var c = App.localDataManager.availableChallengeViews.Distinct().ToList();
                 // Country challenges need a country and no division, so challenges already shown
                 // under the company filter are kept out of this list.
                 this.newListView.ItemsSource = c.Where(x => x.CountryId != null && x.DivisionId == null && (x.ParticipantTypeId != 2 || (x.TeamParticipants != null && x.TeamParticipants.Count != 0)));

@@ -155,9 +155,8 @@ namespace obroza.Views
                 // 3 of 5 gives 0.6. This value is not clamped, so 7 of 5 passes 1.4 to the ring.
                 double progress = (days[i].SessionGoal == 0) ? 1.0f : (float)days[i].SessionsCompleted / days[i].SessionGoal;
                 // Ring centres are spread evenly from x 0.1 to 0.9. With 7 days the step is 0.8 /
-                // 6, about 0.133. With a single day, Count - 1 is 0, and the float division gives
-                // 0.1 + 0 * infinity, which is NaN.
-                float relativeX = 0.1f + i * (0.8f / (days.Count - 1));
+                // 6, about 0.133. A single day sits at 0.1.
+                float relativeX = 0.1f + i * (0.8f / Math.Max(days.Count - 1, 1));
 
                 ProgressRing ring = new ProgressRing
                 {
@@ -234,9 +233,9 @@ namespace obroza.Views
             mainRing.Progress = 0.0;
             int sessionsCompleted = GetGoalProgressDay(ringIndex)?.SessionsCompleted ?? 0;
             int sessionGoal = (GetGoalProgressDay(ringIndex)?.SessionGoal ?? 0);
-            // Completed sessions are capped at the goal, so 7 of 5 animates to 1.0. If the index
-            // has no day, both values are 0, and 0f / 0f is NaN.
-            mainRing.ProgressTo((float)Math.Min(sessionsCompleted, sessionGoal) / (float)sessionGoal, 1000, Easing.CubicOut);
+            // Completed sessions are capped at the goal, so 7 of 5 animates to 1.0. A goal of zero,
+            // or an index with no day, counts as a full ring, as in the week rings.
+            mainRing.ProgressTo(sessionGoal == 0 ? 1.0 : (float)Math.Min(sessionsCompleted, sessionGoal) / (float)sessionGoal, 1000, Easing.CubicOut);
             sessionCounterText.Text = sessionsCompleted.ToString() + "/" + sessionGoal.ToString();
             weekdayLabel.Text = Utils.DayOfTheWeekLocalised(GetGoalProgressDay(ringIndex)?.DateAndTime.DayOfWeek.ToString());
 
@@ -423,6 +422,7 @@ namespace obroza.Views
             paint.MeasureText(minimum, ref textBounds);
             x = info.Width - textBounds.Width - 4;
             canvas.DrawText(minimum, x, y, paint);
+            paint.Dispose();
         }
 
         private void SetDateHeading(List<GoalProgressEvent> days)
@@ -581,9 +581,10 @@ namespace obroza.Views
         private void UpdateDateNavigationButtonState()
         {
             dateBackButton.IsVisible = true;
-            // Forward paging is offered only while displayedDate is before today. Back paging is
-            // always offered.
-            dateForwardButton.IsVisible = displayedDate < DateTime.Now.Date;
+            // Forward paging is offered only while the displayed period is before today's. Month
+            // and quarter paging may clamp the day, so those compare months. Back paging is always
+            // offered.
+            dateForwardButton.IsVisible = displayedTab == Tab.Week ? displayedDate < DateTime.Now.Date : displayedDate.Year * 12 + displayedDate.Month < DateTime.Now.Year * 12 + DateTime.Now.Month;
         }
 
         private void OnWeekButtonClicked(object sender, EventArgs e)

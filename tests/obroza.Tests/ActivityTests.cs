@@ -154,6 +154,16 @@ namespace obroza.Tests
             Assert.Equal((quarterStart.AddMonths(3) - quarterStart).Days, Find<ChartView>("sessionChartView").Chart.Entries.Count());
         }
 
+        [Fact] // Job 16: a week with a single goal day
+        public void StatisticsPlaceASingleDaysRing()
+        {
+            var today = ((int)Today.DayOfWeek + 6) % 7;
+            SignedIn(activeDays: new string('0', 7).Remove(today, 1).Insert(today, "1"));
+            Phone.Run("tab 4");
+            var ring = Find<AbsoluteLayout>("pageLayout").Children.OfType<ProgressRing>().Single();
+            Assert.Equal(0.1, AbsoluteLayout.GetLayoutBounds(ring).X, 5);
+        }
+
         [Fact] // Job 19: edit goals and core hours
         public void GoalsAndCoreHoursAreSavedAndFeedAndStatisticsFollow()
         {
