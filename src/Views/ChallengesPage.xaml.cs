@@ -248,6 +248,7 @@ namespace obroza.Views
             try
             {
                 ToggleLoadingState(true);
+                bool joined;
 
                 if (this.selectedChallenge.ParticipantTypeName == "team")
                 {
@@ -258,13 +259,19 @@ namespace obroza.Views
                         return;
                     }
                     // TeamId is nullable, and .Value throws if the chosen team has none.
-                    await App.localDataManager.JoinTeamChallenge(this.selectedChallenge.ChallengeId, this.selectedTeam.TeamId.Value);
+                    joined = await App.localDataManager.JoinTeamChallenge(this.selectedChallenge.ChallengeId, this.selectedTeam.TeamId.Value);
                 }
                 else
                 {
                     // Every participant type other than "team" joins individually, passing the
                     // whole view model rather than just its id.
-                    await App.localDataManager.JoinIndividualChallenge(this.selectedChallenge);
+                    joined = await App.localDataManager.JoinIndividualChallenge(this.selectedChallenge);
+                }
+
+                // A refused join keeps the modal open, so the user can try again.
+                if (!joined)
+                {
+                    return;
                 }
 
                 // The selection is cleared before switching tabs so the accepted tab does not keep

@@ -91,6 +91,16 @@ namespace obroza.Tests
             Assert.Equal("1 Ben 20 2 Amy 0", Board("Walk Week"));
             Assert.DoesNotContain("Nation Run", screen);
             Assert.DoesNotContain("Walk Week", NewList("Company challenges"));
+
+            // A join that the server refuses leaves the modal open.
+            NewList("Country challenges");
+            On("item", "Nation Run");
+            lock (Server.Data)
+            {
+                Server.Data.Challenges.RemoveAll(c => c.ChallengeId == 3);
+            }
+            On("tap", "\"ACCEPT\"");
+            Assert.True(Find<View>("challengeAcceptModal").IsVisible);
         }
 
         [Fact] // Job 14: see a team's members
