@@ -29,7 +29,7 @@ namespace obroza.Tests
         public void EachFailedLogInGetsItsAlert()
         {
             Launch();
-            var user = NewUser(Guid.NewGuid().ToString("N") + "@fail.example");
+            var user = NewUser(NewEmail());
             ToLogInPage();
             var cases = new[]
             {
@@ -53,7 +53,7 @@ namespace obroza.Tests
         public void AResetForAKnownAddressIsSentAndGoesBack()
         {
             Launch();
-            var user = NewUser(Guid.NewGuid().ToString("N") + "@reset.example");
+            var user = NewUser(NewEmail());
             ToLogInPage();
             Tap("forgotPasswordButton");
 
@@ -256,18 +256,7 @@ namespace obroza.Tests
         [Fact]
         public void AProfilePhotoTakenWhileRegisteringStaysLocalUntilTheProfileIsCreated()
         {
-            Launch();
-            Tap("nextButton");
-            Type("codeEntry", "TEST01");
-            Tap("nextButton");
-            Tap("nextButton");
-            On("tap", "button");
-            Type("firstNameEntry", "Amy");
-            Type("lastNameEntry", "Lee");
-            Type("emailEntry", Guid.NewGuid().ToString("N") + "@photo.example");
-            Type("passwordEntry", "secret1");
-            Type("confirmPasswordEntry", "secret1");
-            Tap("nextButton");
+            WalkToRegistration(NewEmail());
             On("tap", "button");
             Tap("nextButton");
             On("tap", "button");

@@ -41,7 +41,7 @@ namespace obroza.Tests
         Backend.Model.User SignedInWithSessions(string dailyGoals, params DateTime[] sessions)
         {
             Launch();
-            var user = NewUser(Guid.NewGuid().ToString("N") + "@test.example", "secret1", "1111111", dailyGoals);
+            var user = NewUser(NewEmail(), "secret1", "1111111", dailyGoals);
             AddSessions(user.UserId, sessions);
             LogIn(user.EmailAddress);
             return user;

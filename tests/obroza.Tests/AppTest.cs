@@ -105,11 +105,40 @@ namespace obroza.Tests
             return Tap("loginButton");
         }
 
+        protected static string NewEmail() => Guid.NewGuid().ToString("N") + "@test.example";
+
+        /// <summary>Language, division code and onboarding to the registration page; with an e-mail,
+        /// registers too.</summary>
+        protected string WalkToRegistration(string email = null)
+        {
+            Launch();
+            On("pick", "languagePicker", "0");
+            Tap("nextButton");
+            Type("codeEntry", "TEST01");
+            Tap("nextButton");
+            Tap("nextButton");
+            On("tap", "button");
+            if (email == null)
+                return Phone.Screen;
+            FillRegistration("Amy", "Lee", email, "secret1", "secret1");
+            return Tap("nextButton");
+        }
+
+        protected void FillRegistration(string first, string last, string email, string password, string confirm) =>
+            Fill(("firstNameEntry", first), ("lastNameEntry", last), ("emailEntry", email), ("passwordEntry", password), ("confirmPasswordEntry", confirm));
+
+        /// <summary>Types into several entries as the keyboard does, then waits for idle once.</summary>
+        protected void Fill(params (string name, string text)[] fields)
+        {
+            var entries = fields.Select(f => (entry: Find<Entry>(f.name), f.text)).ToList();
+            Phone.Invoke(() => entries.ForEach(f => ((IElementController)f.entry).SetValueFromRenderer(InputView.TextProperty, f.text)));
+        }
+
         /// <summary>Launches the app for a new user with the given goals and logs in.</summary>
         protected Backend.Model.User SignedIn(JsonObject seed = null, string activeDays = "1111111", string dailyGoals = "3333333")
         {
             Launch(seed);
-            var user = NewUser(Guid.NewGuid().ToString("N") + "@test.example", "secret1", activeDays, dailyGoals);
+            var user = NewUser(NewEmail(), "secret1", activeDays, dailyGoals);
             LogIn(user.EmailAddress);
             return user;
         }

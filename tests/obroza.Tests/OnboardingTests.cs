@@ -9,34 +9,6 @@ namespace obroza.Tests
 {
     public class OnboardingTests : AppTest
     {
-        static string NewEmail() => Guid.NewGuid().ToString("N") + "@reg.example";
-
-        // Language, division code and onboarding to the registration page; with an e-mail, registers too.
-        string WalkToRegistration(string email = null)
-        {
-            Launch();
-            On("pick", "languagePicker", "0");
-            Tap("nextButton");
-            Type("codeEntry", "TEST01");
-            Tap("nextButton");
-            Tap("nextButton");
-            On("tap", "button");
-            if (email == null)
-                return Phone.Screen;
-            FillRegistration("Amy", "Lee", email, "secret1", "secret1");
-            return Tap("nextButton");
-        }
-
-        void FillRegistration(string first, string last, string email, string password, string confirm) =>
-            Fill(("firstNameEntry", first), ("lastNameEntry", last), ("emailEntry", email), ("passwordEntry", password), ("confirmPasswordEntry", confirm));
-
-        // Types into several entries as the keyboard does, then waits for idle once.
-        void Fill(params (string name, string text)[] fields)
-        {
-            var entries = fields.Select(f => (entry: Find<Entry>(f.name), f.text)).ToList();
-            Phone.Invoke(() => entries.ForEach(f => ((IElementController)f.entry).SetValueFromRenderer(InputView.TextProperty, f.text)));
-        }
-
         [Fact] // Job 2: choose the language
         public void JapaneseIsSpokenOnTheNextPagesAndKeptAfterARelaunch()
         {
