@@ -770,7 +770,7 @@ namespace obroza.Classes
             }
 
             var timeDiff = DateTime.Now - sessions[0].DateAndTime;
-            int minsDiff = 30 - (int)timeDiff.TotalMinutes;
+            int minsDiff = Config.SESSION_COOLDOWN_TIME_MINUTES - (int)timeDiff.TotalMinutes;
 
             if (minsDiff <= 0)
             {

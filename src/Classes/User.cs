@@ -38,7 +38,7 @@ namespace obroza.Classes
             this.DailyGoals = "3333333";
             this.ActiveDays = "1111100";
             this.LanguageId = 1;
-            this.MeasurementSystemId = 1;
+            this.MeasurementSystemId = (int)MeasurementSystem.Metric;
         }
 
     }

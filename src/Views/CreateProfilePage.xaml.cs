@@ -9,7 +9,7 @@ namespace obroza.Views
 {
     public partial class CreateProfilePage : ContentPage
     {
-        private int measurementSystemId = 1;
+        private int measurementSystemId = (int)MeasurementSystem.Metric;
         private double heightCm;
         private double weightKg;
 
@@ -18,7 +18,7 @@ namespace obroza.Views
             InitializeComponent();
             // The page starts in metric. Both stored values are still 0 here, so on a fresh page
             // the fields show "0.0".
-            ChangeMeasurementSystem(1);
+            ChangeMeasurementSystem((int)MeasurementSystem.Metric);
         }
 
         private async void OnNextButtonClickedAsync(object sender, EventArgs e)
@@ -137,7 +137,7 @@ namespace obroza.Views
         {
             // Id 1 is metric and every other id is treated as imperial. Weight in pounds is always
             // converted, so repeated unit switches can drift by conversion rounding.
-            if (measurementSystemId == 1)
+            if (measurementSystemId == (int)MeasurementSystem.Metric)
             {
                 weightKg = float.Parse(weightEntry.Text);
                 heightCm = float.Parse(heightEntryCentimeters.Text);
@@ -177,7 +177,7 @@ namespace obroza.Views
 
         private void UpdateDisplayHeightWeight()
         {
-            bool metric = measurementSystemId == 1;
+            bool metric = measurementSystemId == (int)MeasurementSystem.Metric;
             if (metric)
             {
                 // Values are shown with one decimal place, e.g. 175.26 cm is displayed as "175.3".
@@ -211,7 +211,7 @@ namespace obroza.Views
             // state sets the radio buttons, which raises CheckedChanged and calls back into this
             // method with the same id. That second pass is harmless because the data and display
             // are already in step.
-            VisualStateManager.GoToState(gridMain, measurementSystemId == 1 ? "Metric" : "Imperial");
+            VisualStateManager.GoToState(gridMain, measurementSystemId == (int)MeasurementSystem.Metric ? "Metric" : "Imperial");
         }
 
         /// <summary>
@@ -265,7 +265,7 @@ namespace obroza.Views
         {
             if (e.Value)
             {
-                ChangeMeasurementSystem(1);
+                ChangeMeasurementSystem((int)MeasurementSystem.Metric);
             }
         }
 
@@ -273,19 +273,19 @@ namespace obroza.Views
         {
             if (e.Value)
             {
-                ChangeMeasurementSystem(2);
+                ChangeMeasurementSystem((int)MeasurementSystem.Imperial);
             }
         }
 
 
         private void Metric_Tapped(object sender, EventArgs e)
         {
-            ChangeMeasurementSystem(1);
+            ChangeMeasurementSystem((int)MeasurementSystem.Metric);
         }
 
         private void Imperial_Tapped(object sender, EventArgs e)
         {
-            ChangeMeasurementSystem(2);
+            ChangeMeasurementSystem((int)MeasurementSystem.Imperial);
         }
     }
 }

@@ -45,7 +45,7 @@ public partial class GoalSelectPage
             InitializeComponent();
 
             // Set the possible numbers of sessions per day
-            goalSessions = new int[] { 3, 4, 5 };
+            goalSessions = new int[] { Config.DAILY_GOAL_PRESET_BEGINNER, Config.DAILY_GOAL_PRESET_INTERMEDIATE, Config.DAILY_GOAL_PRESET_SERIOUS };
 
             // Set individual day goal/number of sessions back to default
             ResetUnsavedSettings();
@@ -53,9 +53,9 @@ public partial class GoalSelectPage
             // Order of how goals are presented in picker
             var pickerOptions = new List<string>
             {
-                AppResources.RegistrationStage3GoalSelectBeginner + " - " + string.Format(AppResources.RegistrationStage3GoalSelectSessionsPerDay, 3),
-                AppResources.RegistrationStage3GoalSelectIntermediate + " - " + string.Format(AppResources.RegistrationStage3GoalSelectSessionsPerDay, 4),
-                AppResources.RegistrationStage3GoalSelectSerious + " - " + string.Format(AppResources.RegistrationStage3GoalSelectSessionsPerDay, 5),
+                AppResources.RegistrationStage3GoalSelectBeginner + " - " + string.Format(AppResources.RegistrationStage3GoalSelectSessionsPerDay, Config.DAILY_GOAL_PRESET_BEGINNER),
+                AppResources.RegistrationStage3GoalSelectIntermediate + " - " + string.Format(AppResources.RegistrationStage3GoalSelectSessionsPerDay, Config.DAILY_GOAL_PRESET_INTERMEDIATE),
+                AppResources.RegistrationStage3GoalSelectSerious + " - " + string.Format(AppResources.RegistrationStage3GoalSelectSessionsPerDay, Config.DAILY_GOAL_PRESET_SERIOUS),
                 AppResources.RegistrationStage3GoalSelectCustom
             };
             goalPicker.ItemsSource = pickerOptions;
@@ -162,13 +162,13 @@ public partial class GoalSelectPage
             // entries 0, 1 and 2. Any other shared digit leaves the selection unchanged.
             switch (int.Parse(firstSession.ToString()))
             {
-                case 3:
+                case Config.DAILY_GOAL_PRESET_BEGINNER:
                     goalPicker.SelectedIndex = 0;
                     break;
-                case 4:
+                case Config.DAILY_GOAL_PRESET_INTERMEDIATE:
                     goalPicker.SelectedIndex = 1;
                     break;
-                case 5:
+                case Config.DAILY_GOAL_PRESET_SERIOUS:
                     goalPicker.SelectedIndex = 2;
                     break;
                 default:

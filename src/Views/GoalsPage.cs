@@ -63,14 +63,14 @@ namespace obroza.Views
             InitializeComponent();
 
             // Initialise fields
-            goalSessions = new int[] { 3, 4, 5 };
+            goalSessions = new int[] { Config.DAILY_GOAL_PRESET_BEGINNER, Config.DAILY_GOAL_PRESET_INTERMEDIATE, Config.DAILY_GOAL_PRESET_SERIOUS };
             // The order must match goalSessions, and Custom must be index 3, because the picker
             // handler, RefreshPage and PopulatePickerSelection test for index 3 directly.
             var workoutGoals = new List<string>
             {
-                AppResources.SettingsGoalsBeginner + " - " + string.Format(AppResources.SettingsGoalsSessionsPerDay, 3),
-                AppResources.SettingsGoalsIntermediate + " - " + string.Format(AppResources.SettingsGoalsSessionsPerDay, 4),
-                AppResources.SettingsGoalsSerious + " - " + string.Format(AppResources.SettingsGoalsSessionsPerDay, 5),
+                AppResources.SettingsGoalsBeginner + " - " + string.Format(AppResources.SettingsGoalsSessionsPerDay, Config.DAILY_GOAL_PRESET_BEGINNER),
+                AppResources.SettingsGoalsIntermediate + " - " + string.Format(AppResources.SettingsGoalsSessionsPerDay, Config.DAILY_GOAL_PRESET_INTERMEDIATE),
+                AppResources.SettingsGoalsSerious + " - " + string.Format(AppResources.SettingsGoalsSessionsPerDay, Config.DAILY_GOAL_PRESET_SERIOUS),
                 AppResources.SettingsGoalsCustom
             };
             customGoalOptions = new List<AbsoluteLayout>();
@@ -206,13 +206,13 @@ namespace obroza.Views
                 // the picker should reflect that.
                 switch (int.Parse(firstTotal.ToString()))
                 {
-                    case 3:
+                    case Config.DAILY_GOAL_PRESET_BEGINNER:
                         goalPicker.SelectedIndex = 0;
                         break;
-                    case 4:
+                    case Config.DAILY_GOAL_PRESET_INTERMEDIATE:
                         goalPicker.SelectedIndex = 1;
                         break;
-                    case 5:
+                    case Config.DAILY_GOAL_PRESET_SERIOUS:
                         goalPicker.SelectedIndex = 2;
                         break;
                     // Any other shared value, such as "0000000" or "2222222", is no preset, so

@@ -340,7 +340,7 @@ namespace obroza.Views
                 int goal = days[i].SessionGoal;
                 goalEntries.Add(new Microcharts.Entry((float)goal)
                 {
-                    Color = SKColor.Parse("#208120")
+                    Color = SKColor.Parse(Config.GRAPH_GOAL_COLOR_HEX)
                 });
             }
             LineChart goalGraph = new LineChart()
@@ -362,7 +362,7 @@ namespace obroza.Views
                 int sessionsCompleted = goalProgressDays[i].SessionsCompleted;
                 sessionEntries.Add(new Microcharts.Entry((float)sessionsCompleted)
                 {
-                    Color = SKColor.Parse("#47d647")
+                    Color = SKColor.Parse(Config.GRAPH_SESSION_COLOR_HEX)
                 });
             }
             LineChart sessionGraph = new LineChart()

@@ -54,7 +54,7 @@ namespace obroza.Views
         private void UpdateDisplayHeightWeight()
         {
             // A measurementSystemId of 1 is treated as metric, and any other value as imperial.
-            var metric = measurementSystemId == 1;
+            var metric = measurementSystemId == (int)MeasurementSystem.Metric;
             if (metric)
             {
                 heightEntryCentimeters.Text = heightCm.ToString("F1");
@@ -77,7 +77,7 @@ namespace obroza.Views
 
         private void UpdateDataHeightWeight()
         {
-            if (measurementSystemId == 1)
+            if (measurementSystemId == (int)MeasurementSystem.Metric)
             {
                 weightKg = float.Parse(weightEntry.Text);
                 heightCm = float.Parse(heightEntryCentimeters.Text);
