@@ -156,8 +156,7 @@ namespace obroza.Classes
                 var result = await this.httpClient.GetAsync(Config.BACKEND_API_URL + url);
                 if (result.IsSuccessStatusCode)
                 {
-                    string response = await result.Content.ReadAsStringAsync();
-                    return response;
+                    return await result.Content.ReadAsStringAsync();
                 }
                 else
                 {

@@ -119,9 +119,7 @@ namespace obroza.Classes
 
                 // The token must be set before this fetch, since the fetch calls the authenticated
                 // API.
-                var updateSuccess = await App.localDataManager.FetchUserData(true);
-
-                return updateSuccess;
+                return await App.localDataManager.FetchUserData(true);
             }
             catch(Exception)
             {
@@ -209,8 +207,7 @@ namespace obroza.Classes
                 return "SOMETHING_WENT_WRONG";
             }
             email = email.ToLower();
-            var response = await this.firebase.ResetPasswordAsync(email);
-            return response;
+            return await this.firebase.ResetPasswordAsync(email);
         }
 
         public async Task<bool> CreateNewUser(User user)
@@ -279,27 +276,23 @@ namespace obroza.Classes
 
         public async Task<bool> UpdateUser(User user)
         {
-            var updateResult = await this.backend.PutJsonAsync(user, "users");
-            return updateResult;
+            return await this.backend.PutJsonAsync(user, "users");
         }
 
         public async Task<bool> UpdateUserProfilePicture(Stream profileImage, int uid)
         {
             Console.WriteLine("Updating Profile Picture");
-            var postResult = await this.backend.PutFileAsync(profileImage, $"users/profile-picture?userId={uid}");
-            return postResult;
+            return await this.backend.PutFileAsync(profileImage, $"users/profile-picture?userId={uid}");
         }
 
         public async Task<bool> DeleteUserProfilePicture(int uid)
         {
-            var deleteResult = await this.backend.DeleteAsync($"users/profile-picture?userId={uid}");
-            return deleteResult;
+            return await this.backend.DeleteAsync($"users/profile-picture?userId={uid}");
         }
 
         public async Task<bool> GetUserProfilePicture(string url, string filename)
         {
-            var getResult = await this.backend.GetFileAsync(url, filename);
-            return getResult;
+            return await this.backend.GetFileAsync(url, filename);
         }
 
         /// <summary>
@@ -328,8 +321,7 @@ namespace obroza.Classes
             try
             {
                 var getResult = await this.backend.GetString($"divisions/divisionCode={divisionCode}");
-                var companyDivision = JsonConvert.DeserializeObject<CompanyDivision>(getResult);
-                return companyDivision;
+                return JsonConvert.DeserializeObject<CompanyDivision>(getResult);
             }
             catch (Exception)
             {
@@ -432,11 +424,10 @@ namespace obroza.Classes
 
         public async Task<bool> LeaveChallenge(int challengeId)
         {
-            var result = await this.backend.DeleteAsync(
+            return await this.backend.DeleteAsync(
                 $"participants/users/challengeId={challengeId}&" +
                 $"userId={App.localDataManager.user.UserId}"
             );
-            return result;
         }
 
         public async Task<bool> JoinTeamChallenge(int challengeId, int teamId)

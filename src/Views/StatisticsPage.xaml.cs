@@ -235,7 +235,7 @@ namespace obroza.Views
             int sessionGoal = (GetGoalProgressDay(ringIndex)?.SessionGoal ?? 0);
             // Completed sessions are capped at the goal, so 7 of 5 animates to 1.0. A goal of zero,
             // or an index with no day, counts as a full ring, as in the week rings.
-            mainRing.ProgressTo(sessionGoal == 0 ? 1.0 : (float)Math.Min(sessionsCompleted, sessionGoal) / (float)sessionGoal, 1000, Easing.CubicOut);
+            mainRing.ProgressTo(sessionGoal == 0 ? 1.0 : (float)Math.Min(sessionsCompleted, sessionGoal) / sessionGoal, 1000, Easing.CubicOut);
             sessionCounterText.Text = sessionsCompleted.ToString() + "/" + sessionGoal.ToString();
             weekdayLabel.Text = Utils.DayOfTheWeekLocalised(GetGoalProgressDay(ringIndex)?.DateAndTime.DayOfWeek.ToString());
 
@@ -298,7 +298,7 @@ namespace obroza.Views
                 // This rounds the month up to its quarter, then maps to the first month of that
                 // quarter. For example, month 5 gives ceil(5 / 3) = 2, so (2 - 1) * 3 + 1 = 4,
                 // which is April.
-                int startMonth = ((int)Math.Ceiling((float)month / 3.0f) - 1) * 3 + 1;
+                int startMonth = ((int)Math.Ceiling(month / 3.0f) - 1) * 3 + 1;
                 return new DateTime(year, startMonth, 1);
             }
         }
@@ -338,7 +338,7 @@ namespace obroza.Views
             for (int i = 0; i < goalProgressDays.Count; i++)
             {
                 int goal = days[i].SessionGoal;
-                goalEntries.Add(new Microcharts.Entry((float)goal)
+                goalEntries.Add(new Microcharts.Entry(goal)
                 {
                     Color = SKColor.Parse(Config.GRAPH_GOAL_COLOR_HEX)
                 });
@@ -348,7 +348,7 @@ namespace obroza.Views
                 Entries = goalEntries,
                 LineMode = LineMode.Spline,
                 BackgroundColor = SKColor.Empty,
-                MaxValue = (float)maxGoal,
+                MaxValue = maxGoal,
                 PointMode = PointMode.None,
                 Margin = 20,
                 LabelTextSize = 0
@@ -360,7 +360,7 @@ namespace obroza.Views
             for (int i = 0; i < goalProgressDays.Count; i++)
             {
                 int sessionsCompleted = goalProgressDays[i].SessionsCompleted;
-                sessionEntries.Add(new Microcharts.Entry((float)sessionsCompleted)
+                sessionEntries.Add(new Microcharts.Entry(sessionsCompleted)
                 {
                     Color = SKColor.Parse(Config.GRAPH_SESSION_COLOR_HEX)
                 });
@@ -371,7 +371,7 @@ namespace obroza.Views
                 LineMode = LineMode.Spline,
                 LineSize = 5,
                 BackgroundColor = SKColor.Empty,
-                MaxValue = (float)maxGoal,
+                MaxValue = maxGoal,
                 PointMode = PointMode.Circle,
                 PointSize = 10,
                 LineAreaAlpha = 0,
