@@ -104,12 +104,12 @@ namespace obroza.Classes
         /// </summary>
         public static List<DateTime> GetDateRange(DateTime startIncl, DateTime endIncl)
         {
-            List<DateTime> diff = new List<DateTime>();
+            List<DateTime> dates = new List<DateTime>();
             for (DateTime i = startIncl.Date; i <= endIncl.Date; i = i.AddDays(1))
             {
-                diff.Add((i).Date);
+                dates.Add((i).Date);
             }
-            return diff;
+            return dates;
         }
         
         // Returns a value corresponding to the respective proportion of the screens width in dip pixels

@@ -360,8 +360,8 @@ namespace obroza.Views
             if (int.Parse(goals[goalIndex].ToString()) > 1)
             {
                 // Subtracts one from the digit. The check above keeps the result at 1 or more.
-                var increment = (int.Parse(goals[goalIndex].ToString()) - 1).ToString();
-                goals[goalIndex] = increment.ToCharArray()[0];
+                var decrement = (int.Parse(goals[goalIndex].ToString()) - 1).ToString();
+                goals[goalIndex] = decrement.ToCharArray()[0];
 
                 // Convert back to user object
                 unsavedUserSettings.DailyGoals = new string(goals);
